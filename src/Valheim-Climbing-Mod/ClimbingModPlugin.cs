@@ -57,7 +57,7 @@ public class ClimbingModPlugin : BaseUnityPlugin
             {
                 state.isClimbing = true;
                 Face(body, start);
-                ClimbRig.Attach(player, player.GetComponentInChildren<Animator>());
+                ClimbRig.Attach(player, player.GetComponentInChildren<Animator>()!);
             }
             return;
         }
