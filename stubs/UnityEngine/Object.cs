@@ -30,6 +30,10 @@ public class Object
         return original is GameObject ? (T)(object)copy : (T)(object)copy.GetComponent(original.GetType())!;
     }
 
+    /// <summary>Every active, live component of a type in the scene.</summary>
+    public static T[] FindObjectsOfType<T>() where T : Object =>
+        EngineLoop.Live.Where(g => !g.Destroyed && g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
+
     public static implicit operator bool(Object? obj) => obj is { Destroyed: false };
 
     public static bool operator ==(Object? a, Object? b)
