@@ -47,7 +47,6 @@ public class Avatar : Object
     }
 
     public bool isHuman => Rest.ContainsKey(HumanBodyBones.Hips);
-    public bool isValid => isHuman;
 
     /// <summary>The first of <paramref name="root"/> and its descendants (depth first) named <paramref name="name"/>.</summary>
     internal static Transform? Find(Transform root, string name)
@@ -260,18 +259,10 @@ public sealed class Animator : Behaviour
         _controller == null ? Array.Empty<AnimatorControllerParameter>() : (AnimatorControllerParameter[])_controller.Parameters.Clone();
 
     public void SetFloat(string name, float value) => _values[StringToHash(name)] = value;
-    public void SetFloat(int id, float value) => _values[id] = value;
-    public void SetInteger(string name, int value) => _values[StringToHash(name)] = value;
-    public void SetInteger(int id, int value) => _values[id] = value;
-    public void SetBool(string name, bool value) => _values[StringToHash(name)] = value;
-    public void SetBool(int id, bool value) => _values[id] = value;
 
     public float GetFloat(int id) => Get(id, p => p.defaultFloat);
-    public float GetFloat(string name) => GetFloat(StringToHash(name));
     public int GetInteger(int id) => Get(id, p => p.defaultInt);
-    public int GetInteger(string name) => GetInteger(StringToHash(name));
     public bool GetBool(int id) => Get(id, p => p.defaultBool);
-    public bool GetBool(string name) => GetBool(StringToHash(name));
 
     /// <summary>The value last set under this hash, else the controller parameter's default, else 0/false.</summary>
     private T Get<T>(int id, Func<AnimatorControllerParameter, T> fallback) where T : struct

@@ -8,7 +8,6 @@ public static class Mathf
 {
     public const float PI = (float)Math.PI;
     public const float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
 
@@ -67,10 +66,6 @@ public static class Mathf
     public static float Exp(float power) => (float)Math.Exp(power);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Sin(float f) => (float)Math.Sin(f);
-    public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
     public static float Floor(float f) => (float)Math.Floor(f);
     public static int CeilToInt(float f) => (int)(float)Math.Ceiling(f);
     public static int FloorToInt(float f) => (int)(float)Math.Floor(f);
@@ -98,9 +93,6 @@ public struct Color
     public static Color cyan => new Color(0f, 1f, 1f, 1f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color magenta => new Color(1f, 0f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 }
 
 public struct Bounds
@@ -116,7 +108,6 @@ public struct Bounds
 
     public Vector3 center { get => m_Center; set => m_Center = value; }
     public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 extents => m_Extents;
     public Vector3 min => m_Center - m_Extents;
     public Vector3 max => m_Center + m_Extents;
 
@@ -142,14 +133,6 @@ public struct Bounds
             Mathf.Clamp(point.x, lo.x, hi.x),
             Mathf.Clamp(point.y, lo.y, hi.y),
             Mathf.Clamp(point.z, lo.z, hi.z));
-    }
-
-    public bool Contains(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return point.x >= lo.x && point.x <= hi.x
-            && point.y >= lo.y && point.y <= hi.y
-            && point.z >= lo.z && point.z <= hi.z;
     }
 
     public override string ToString() =>

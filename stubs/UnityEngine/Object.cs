@@ -70,7 +70,6 @@ public sealed class GameObject : Object
 
     public Transform transform { get; }
     public int layer { get; set; }
-    public bool activeSelf => _active;
     public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     public GameObject gameObject => this;
 

@@ -136,7 +136,6 @@ public class Game : MonoBehaviour
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "Human";
 }
 
 public class Humanoid : Character

@@ -144,7 +144,6 @@ public class InventoryGui : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera? instance;
-    public float m_distance = 4f;
     public float m_fov = 65f;
     public bool m_freeFly;
 
