@@ -154,6 +154,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data) => System.Console.WriteLine($"[Info   :{SourceName,10}] {data}");
+        public void LogInfo(object data) => System.Console.WriteLine($"[Info   :{SourceName}] {data}");
     }
 }
