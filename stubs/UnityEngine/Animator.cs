@@ -279,14 +279,6 @@ public sealed class Animator : Behaviour
         foreach (byte b in Encoding.UTF8.GetBytes(name ?? "")) hash = unchecked((hash ^ b) * 16777619);
         return unchecked((int)hash);
     }
-
-    internal override Component CloneComponent()
-    {
-        Animator copy = (Animator)base.CloneComponent();
-        copy._layerTime = (float[])_layerTime.Clone();
-        copy._values = new Dictionary<int, object>(_values);
-        return copy;
-    }
 }
 
 public struct HumanPose
