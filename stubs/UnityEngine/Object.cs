@@ -228,7 +228,7 @@ public static class EngineLoop
         Time.Advance(deltaTime);
         List<Behaviour> running = Live.Where(g => !g.Destroyed && g.activeInHierarchy)
             .SelectMany(g => g.Components.OfType<Behaviour>())
-            .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>(true)?.order ?? 0)
+            .OrderBy(b => Order(b.GetType()))
             .ToList();
         foreach (Behaviour b in running.Where(b => !b.Started && b.enabled))
         {
@@ -300,14 +300,25 @@ public static class EngineLoop
         if (o is Component component && o is not Transform) component.gameObject.Detach(component);
     }
 
+    // What each type runs, looked up once: its execution order, and the method behind each message.
+    private static readonly Dictionary<Type, int> Orders = new Dictionary<Type, int>();
+    private static readonly Dictionary<(Type, string), MethodInfo?> Messages = new Dictionary<(Type, string), MethodInfo?>();
+
+    private static int Order(Type type)
+    {
+        if (!Orders.TryGetValue(type, out int order))
+            Orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrderAttribute>(true)?.order ?? 0;
+        return order;
+    }
+
     private static void Call(Behaviour b, string message)
     {
-        for (Type? t = b.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+        if (!Messages.TryGetValue((b.GetType(), message), out MethodInfo? m))
         {
-            MethodInfo? m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            if (m == null) continue;
-            m.Invoke(b, null);
-            return;
+            for (Type? t = b.GetType(); m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            Messages[(b.GetType(), message)] = m;
         }
+        m?.Invoke(b, null);
     }
 }
