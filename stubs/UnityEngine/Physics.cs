@@ -115,7 +115,6 @@ public abstract class Collider : Component
         float distance;
         if (d.x <= 0f && d.y <= 0f && d.z <= 0f)
         {
-            local = q;
             float side = axis == 0 ? Math.Sign(q.x) * h.x : axis == 1 ? Math.Sign(q.y) * h.y : Math.Sign(q.z) * h.z;
             local = axis == 0 ? new Vector3(side, q.y, q.z) : axis == 1 ? new Vector3(q.x, side, q.z) : new Vector3(q.x, q.y, side);
             distance = Math.Max(d.x, Math.Max(d.y, d.z));
