@@ -22,8 +22,10 @@ public class ClimbingModPlugin : BaseUnityPlugin
     private const float ChestHeight = 1.3f;
     private const float Reach = 0.8f;
 
-    // How far the body is held off the surface, how fast it climbs, and how far in over a top the climb ends.
+    // How far the body is held off the surface, how far ahead it is found again while climbing, how fast
+    // the body climbs, and how far in over a top the climb ends.
     private const float WallGap = 0.35f;
+    private const float HoldReach = WallGap + 0.4f;
     private const float ClimbSpeed = 1f;
     private const float StepIn = 0.6f;
 
@@ -89,13 +91,13 @@ public class ClimbingModPlugin : BaseUnityPlugin
                 _stepStart = body.position;
                 state.steppingOn = true;
             }
-            else if (Wall(body, WallGap + 0.4f, out _))
+            else if (Wall(body, HoldReach, out _))
             {
                 state.atEdge = false;
             }
             return;
         }
-        if (Wall(body, WallGap + 0.4f, out RaycastHit wall))
+        if (Wall(body, HoldReach, out RaycastHit wall))
         {
             Face(body, wall);
             Vector3 up = Vector3.ProjectOnPlane(Vector3.up, wall.normal).normalized;
