@@ -53,9 +53,11 @@ public class ClimbingModPlugin : BaseUnityPlugin
         ClimbingState state = ClimbingState.GetOrCreate(player);
         Transform body = player.transform;
         bool holding = Traverse.Create(player).Method("TakeInput").GetValue<bool>() && Input.GetKey(ClimbKey.Value);
+        float vertical = Input.GetAxis("Vertical");
         if (!state.isClimbing)
         {
-            if (holding && Wall(body, Reach, out RaycastHit start))
+            // Pushing down with the feet on the ground starts no climb.
+            if (holding && Wall(body, Reach, out RaycastHit start) && !(vertical < 0f && OnGround(body)))
             {
                 state.isClimbing = true;
                 Face(body, start);
@@ -70,7 +72,6 @@ public class ClimbingModPlugin : BaseUnityPlugin
         }
 
         float move = ClimbSpeed * Time.deltaTime;
-        float vertical = Input.GetAxis("Vertical");
         if (state.steppingOn)
         {
             // In over the top, until the body stands on it.
@@ -102,7 +103,7 @@ public class ClimbingModPlugin : BaseUnityPlugin
             Face(body, wall);
             Vector3 up = Vector3.ProjectOnPlane(Vector3.up, wall.normal).normalized;
             body.position += body.forward * (wall.distance - WallGap) + (up * vertical + body.right * Input.GetAxis("Horizontal")) * move;
-            if (vertical < 0f && Physics.Raycast(body.position + Vector3.up * 0.05f, Vector3.down, out _, 0.1f, ClimbMask))
+            if (vertical < 0f && OnGround(body))
             {
                 // Down on the ground.
                 Stop(player, state);
@@ -124,6 +125,10 @@ public class ClimbingModPlugin : BaseUnityPlugin
     private static bool Wall(Transform body, float distance, out RaycastHit hit) =>
         Physics.Raycast(body.position + Vector3.up * ChestHeight, Vector3.ProjectOnPlane(body.forward, Vector3.up), out hit, distance, ClimbMask) &&
         Mathf.Abs(hit.normal.y) < 0.5f;
+
+    /// <summary>The feet on the ground.</summary>
+    private static bool OnGround(Transform body) =>
+        Physics.Raycast(body.position + Vector3.up * 0.05f, Vector3.down, out _, 0.1f, ClimbMask);
 
     private static void Face(Transform body, RaycastHit hit) =>
         body.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(-hit.normal, Vector3.up));

@@ -30,6 +30,17 @@ public class ClimbingTests
     }
 
     [Fact]
+    public void ClimbingDownStopsOnTheGround()
+    {
+        World world = new World();
+        World.Wall(8f);
+        world.Climb(1f);
+        world.Climb(2f, -1f);
+        Assert.InRange(world.Player.transform.position.y, 0f, 0.05f);
+        Assert.False(ClimbingState.IsClimbing(world.Player));
+    }
+
+    [Fact]
     public void AtTheTopThePlayerClimbsOverAndStandsOnIt()
     {
         World world = new World();
