@@ -52,7 +52,15 @@ while ((line = System.Console.ReadLine()) != null)
             break;
         default:
             int seen = global::Console.instance!.m_chatBuffer.Count + 1;
-            global::Console.instance.TryRunCommand(line);
+            try
+            {
+                global::Console.instance.TryRunCommand(line);
+            }
+            catch (Exception e)
+            {
+                // As in the game: the exception goes to the log and the game goes on.
+                System.Console.WriteLine($"[Error  : Unity Log] {e.GetType().Name}: {e.Message}");
+            }
             foreach (string said in global::Console.instance.m_chatBuffer.Skip(seen))
             {
                 System.Console.WriteLine("console: " + said);

@@ -32,7 +32,7 @@ public static class Input
 
 public enum KeyCode
 {
-    None = 0, Space = 32,
+    None = 0, Return = 13, Space = 32,
     A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
     LeftShift = 304, LeftControl = 306, LeftAlt = 308,
 }

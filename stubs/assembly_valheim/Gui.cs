@@ -83,6 +83,12 @@ public class Chat : Terminal
     protected GuiInputField m_input = new GuiInputField();
 
     public bool HasFocus() => m_input.isFocused;
+
+    // Return opens the chat: its text box takes the keyboard.
+    private void Update()
+    {
+        if (Input.GetKey(KeyCode.Return)) m_input.ActivateInputField();
+    }
 }
 
 public class Menu : MonoBehaviour

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -51,7 +50,8 @@ public class ConsoleTests
     [Fact]
     public void UnchatTakesTheFocusOffTheChat()
     {
-        Traverse.Create(Chat.instance).Field("m_input").Method("ActivateInputField").GetValue();
+        Input.SetKey(KeyCode.Return, true);
+        _world.Run(0.02f);
         Assert.Contains("takeInput=False", _world.Type("sc_input"));
         Assert.Contains("chat focus=False", _world.Type("sc_unchat"));
         Assert.Contains("takeInput=True", _world.Type("sc_input"));
