@@ -1626,6 +1626,8 @@ namespace Valheim_Climbing_Mod
             {
                 SwayWithLimbs(body, up, right, dt, 0f);
                 MantleFrame(body, dt);
+                ClampToAnatomy();
+                foreach (var limb in _limbs) limb.Shown = limb.End.position;
                 _lastHips = _hips.position;
                 _lastPosition = body.position;
                 _velocity = Vector3.zero;

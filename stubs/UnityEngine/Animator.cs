@@ -418,13 +418,19 @@ public class HumanPoseHandler
             humanPose.muscles = new float[HumanTrait.MuscleCount];
         humanPose.bodyPosition = _hips != null ? _hips.position : Vector3.zero;
         humanPose.bodyRotation = _hips != null ? _hips.rotation : Quaternion.identity;
-        double[] angles = new double[3];
+        double[] angles = new double[3], other = new double[3];
         for (int b = 0; b < _bones.Length; b++)
         {
             Transform? bone = _bones[b];
             if (bone != null)
                 HumanTrait.ToAngles(Quaternion.Inverse(_avatar.Rest[HumanTrait.Bones[b].bone]) * bone.localRotation,
                     HumanTrait.Bones[b].twist, angles);
+            // The same turn is also (a + 180, 180 - b, c + 180): the bone reads the one with the smaller muscles.
+            (int i, int j, int k) = HumanTrait.Order(HumanTrait.Bones[b].twist);
+            other[i] = angles[i] > 0 ? angles[i] - 180 : angles[i] + 180;
+            other[j] = angles[j] > 0 ? 180 - angles[j] : -180 - angles[j];
+            other[k] = angles[k] > 0 ? angles[k] - 180 : angles[k] + 180;
+            if (Size(b, other) < Size(b, angles)) Array.Copy(other, angles, 3);
             for (int axis = 0; axis < 3; axis++)
             {
                 HumanTrait.Muscle muscle = HumanTrait.Muscles[b * 3 + axis];
@@ -434,7 +440,10 @@ public class HumanPoseHandler
         }
     }
 
-    /// <summary>Turns each mapped bone to the muscles' angles from its rest rotation; the hips are not moved.</summary>
+    private static double Size(int b, double[] angles) => Enumerable.Range(0, 3).Sum(axis =>
+        Math.Abs(angles[axis]) / (angles[axis] >= 0 ? HumanTrait.Muscles[b * 3 + axis].Max : -HumanTrait.Muscles[b * 3 + axis].Min));
+
+    /// <summary>Turns each mapped bone to the muscles' angles, each held within its range, from its rest rotation; the hips are not moved.</summary>
     public void SetHumanPose(ref HumanPose humanPose)
     {
         if (humanPose.muscles == null || humanPose.muscles.Length < HumanTrait.MuscleCount)
@@ -447,7 +456,7 @@ public class HumanPoseHandler
             for (int axis = 0; axis < 3; axis++)
             {
                 HumanTrait.Muscle muscle = HumanTrait.Muscles[b * 3 + axis];
-                double value = humanPose.muscles[b * 3 + axis];
+                double value = Math.Max(-1, Math.Min(1, humanPose.muscles[b * 3 + axis]));
                 angles[axis] = value >= 0 ? value * muscle.Max : value * -muscle.Min;
             }
             bone.localRotation = _avatar.Rest[HumanTrait.Bones[b].bone] * HumanTrait.FromAngles(HumanTrait.Bones[b].twist, angles);

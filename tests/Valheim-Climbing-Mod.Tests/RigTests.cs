@@ -63,11 +63,27 @@ public class RigTests
             Transform thigh = world.Bone(HumanBodyBones.LeftUpperLeg);
             thigh.localRotation = thigh.localRotation * Quaternion.AngleAxis(100f, Vector3.up);
             world.Run(1f / 60f);
-            HumanPose pose = default;
-            new HumanPoseHandler(world.Animator.avatar!, world.Animator.transform).GetHumanPose(ref pose);
-            float most = Enumerable.Range(0, HumanTrait.MuscleCount).Max(i => Mathf.Abs(pose.muscles[i]));
-            Assert.Equal(on, most <= 1.001f);
+            Assert.Equal(on, MostPastRange(world, out HumanPose pose) <= 1.001f);
+            // Turned about its twist axis, the leg reads past its range on its twist.
+            Assert.True(on || pose.muscles[System.Array.IndexOf(HumanTrait.MuscleName, "Left Upper Leg Twist In-Out")] > 2f);
         }
+
+        // Climbing over a top, the legs stay within their range too.
+        World over = new World();
+        World.Wall(2.5f);
+        float most = 0f;
+        Input.SetKey(ClimbingModPlugin.ClimbKey.Value, true);
+        Input.SetAxis("Vertical", 1f);
+        over.Run(4f, () => most = ClimbRig.IsMantling(over.Player) ? Mathf.Max(most, MostPastRange(over, out _)) : most);
+        Assert.InRange(most, 0.5f, 1.001f);
+    }
+
+    private static float MostPastRange(World world, out HumanPose pose)
+    {
+        pose = default;
+        new HumanPoseHandler(world.Animator.avatar!, world.Animator.transform).GetHumanPose(ref pose);
+        float[] muscles = pose.muscles;
+        return Enumerable.Range(0, HumanTrait.MuscleCount).Max(i => Mathf.Abs(muscles[i]));
     }
 
     [Fact]
