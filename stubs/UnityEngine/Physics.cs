@@ -131,12 +131,14 @@ public abstract class Collider : Component
     }
 
     /// <summary>Where a sphere of the given radius moving from o along the unit direction first touches
-    /// the surface, found by stepping the distance to it.</summary>
+    /// the surface, found by stepping the distance to it over its rate of fall.</summary>
     internal bool Cast(Vector3 o, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
     {
         hit = default;
         float t = 0f;
-        if (Distance(o, out _, out _) < radius) return false;
+        // Inside, or on the surface and leaving it: the cast does not cross it.
+        float start = Distance(o, out _, out Vector3 outward);
+        if (start < radius || (start - radius < 1e-4f && Vector3.Dot(outward, direction) >= 0f)) return false;
         for (int i = 0; i < 200 && t <= maxDistance; i++)
         {
             Vector3 at = o + direction * t;
@@ -146,7 +148,11 @@ public abstract class Collider : Component
                 hit = new RaycastHit { point = closest, normal = normal, distance = t, collider = this };
                 return true;
             }
-            t += Math.Max(d - radius, 1e-4f);
+            // On a convex shape the distance falls ever slower along the ray, so a step of the distance over
+            // its rate of fall never passes the surface; where it does not fall, it never reaches it.
+            float closing = -Vector3.Dot(normal, direction);
+            if (closing <= 0f) return false;
+            t += Math.Max((d - radius) / closing, 1e-4f);
         }
         return false;
     }

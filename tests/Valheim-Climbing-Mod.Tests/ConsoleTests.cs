@@ -35,6 +35,9 @@ public class ConsoleTests
         World.Box("Target", "static_solid", new Vector3(0f, 1f, 3f), Vector3.one);
         Assert.Contains("hit Target/Target at 0.00,1.00,2.50 normal=0.00,0.00,-1.00 dist=2.50", _world.Type("sc_ray 0 1 0 0 0 1"));
         Assert.Contains("no hit", _world.Type("sc_ray 0 1 4 0 0 1"));
+        // Along the ground at a slant it hits far off; up from the ground it hits nothing.
+        Assert.Contains("hit Ground/Ground at 25.00,0.00,0.00 normal=0.00,1.00,0.00 dist=25.01", _world.Type("sc_ray 0 0.5 0 1 -0.02 0"));
+        Assert.Contains("no hit", _world.Type("sc_ray 0 0 0 0 1 0"));
     }
 
     [Fact]
