@@ -27,6 +27,8 @@ public class Object
         GameObject copy = source.Clone(null);
         copy.name = source.name + "(Clone)";
         copy.transform.SetPositionAndRotation(position, rotation);
+        // Awake once the whole copy is made and placed, parents before children.
+        foreach (Behaviour behaviour in copy.GetComponentsInChildren<Behaviour>(true)) EngineLoop.Awake(behaviour);
         return original is GameObject ? (T)(object)copy : (T)(object)copy.GetComponent(original.GetType())!;
     }
 
@@ -133,11 +135,7 @@ public sealed class GameObject : Object
         copy.transform.localRotation = transform.localRotation;
         copy.transform.localScale = transform.localScale;
         foreach (Component c in Components.Where(c => c is not Transform).ToList())
-        {
-            Component clone = c.CloneComponent();
-            copy.Attach(clone);
-            if (clone is Behaviour behaviour) EngineLoop.Awake(behaviour);
-        }
+            copy.Attach(c.CloneComponent());
         foreach (Transform child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform);
         return copy;
     }
@@ -167,6 +165,7 @@ public class Component : Object
     {
         Component copy = (Component)MemberwiseClone();
         copy.Destroyed = false;
+        if (copy is Behaviour behaviour) behaviour.Started = false;
         return copy;
     }
 }
