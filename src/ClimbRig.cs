@@ -561,7 +561,7 @@ namespace Valheim_Climbing_Mod
             var limb = _limbs[i];
 
             // How far ahead the body will have moved by the time the swing lands.
-            var lead = Mathf.Min(window * Cycle / Mathf.Max(speed, MantleBendFade), FullSwing);
+            var lead = Mathf.Min(window * Cycle / Mathf.Max(speed, 0.25f), FullSwing);
 
             // where the body is headed, not where it is
             var ahead = Vector3.ClampMagnitude(_velocity * lead, 0.5f);
@@ -586,7 +586,7 @@ namespace Valheim_Climbing_Mod
 
             // The lift off the surface and the swing time both scale with how far the limb travels.
             var dist = Mathf.Clamp01(Vector3.Distance(limb.From, limb.To) / FullSwing);
-            var fullLift = (limb.IsArm ? FeetApart : 0.14f) * Mathf.Lerp(0.15f, 1f, dist);
+            var fullLift = (limb.IsArm ? 0.18f : 0.14f) * Mathf.Lerp(0.15f, 1f, dist);
             limb.Lift = fullLift;
             var fromDist = Mathf.Clamp01(Vector3.Distance(limb.From, limb.To) / FullSwing);
             limb.SwingTime = Mathf.Lerp(ShortSwingTime, FullSwing, fromDist);
@@ -608,7 +608,7 @@ namespace Valheim_Climbing_Mod
                         hit.collider.attachedRigidbody != _body &&
                         Vector3.Dot(hit.normal, up) > 0.5f && hit.point.y > _startHeight + 0.5f &&
                         ReachFrom(limb, hit.point, lead) <= 1.05f &&
-                        ReachFrom(limb, hit.point, lead) >= 0.45f) { point = hit.point; normal = hit.normal; return true; }
+                        ReachFrom(limb, hit.point, lead) >= MinReach) { point = hit.point; normal = hit.normal; return true; }
                 }
 
             var foot = body.position + lead;
@@ -685,7 +685,7 @@ namespace Valheim_Climbing_Mod
                 top.collider.attachedRigidbody == _body) return false;
             var topNormal = top.normal;
             if (!Physics.Raycast(body.position + up * 0.5f, heading, out var face,
-                    MaxHold, SurfaceMask, QueryTriggerInteraction.Ignore)) return false;
+                    1.5f, SurfaceMask, QueryTriggerInteraction.Ignore)) return false;
 
             // The edge is where the face and the top meet; the slope is clamped so a steep top
             // does not divide by zero.
@@ -778,7 +778,7 @@ namespace Valheim_Climbing_Mod
         /// or straight in onto the face below the edge.</summary>
         private bool MantleGrip(MantleStep step, Limb limb, out Vector3 point, out Vector3 normal)
         {
-            var across = Vector3.Cross(_mantleUp, _inward) * (limb.Side * (limb.IsArm ? HeadGap : 0.14f));
+            var across = Vector3.Cross(_mantleUp, _inward) * (limb.Side * (limb.IsArm ? 0.22f : 0.14f));
             if (step.OnTop)
             {
                 if (Physics.Raycast(TopPoint(step.Along) + across + _mantleUp * 0.5f, -_mantleUp,
@@ -840,7 +840,7 @@ namespace Valheim_Climbing_Mod
             _hips.rotation = Quaternion.AngleAxis(lean * (1f - off), along) * _hips.rotation;
             if (dt > 0f)
                 _bend = Mathf.SmoothDamp(_bend, 0f,
-                    ref _bendVelocity, 0.25f, 240f, dt);
+                    ref _bendVelocity, MantleBendFade, 240f, dt);
             ApplyBend(along, _bend * _weight);
 
             var height = Key(HipKeyAt, _hipKey, p);
@@ -861,7 +861,7 @@ namespace Valheim_Climbing_Mod
                     var step = MantleSteps[_limbStep[i]];
                     var t = Mathf.SmoothStep(0f, 1f, (p - step.From) / (step.To - step.From));
                     // An arc over the rise between the grips.
-                    var lift = Mathf.Max(limb.To.y - limb.From.y, 0f) + (limb.IsArm ? 0.15f : MantleBendFade);
+                    var lift = Mathf.Max(limb.To.y - limb.From.y, 0f) + (limb.IsArm ? 0.15f : 0.25f);
                     var crest = limb.From + out_ * lift;
                     grip = (1f - t) * (1f - t) * limb.From + 2f * t * (1f - t) * crest + t * t * limb.To;
                     n = Vector3.Slerp(limb.GripNormal, limb.ToNormal, t);
@@ -926,7 +926,7 @@ namespace Valheim_Climbing_Mod
                 var amount = _weight * limb.Weight;
                 if (amount <= 0f) continue;
 
-                var surface = _target[i] + n * (limb.IsArm ? FootPastMiddle : 0.06f);
+                var surface = _target[i] + n * (limb.IsArm ? 0.04f : 0.06f);
                 SolveTwoBone(limb, surface, pole, amount);
                 limb.Shown = limb.End.position;
                 limb.Normal = n;
@@ -1128,7 +1128,7 @@ namespace Valheim_Climbing_Mod
 
             if (dt > 0f)
                 _bend = Mathf.SmoothDamp(_bend, wanted, ref _bendVelocity,
-                    0.15f, 240f, dt);
+                    BendSmooth, 240f, dt);
             ApplyBend(right, _bend * _weight * (1f - Mathf.Clamp01(crawl)));
         }
 
@@ -1608,7 +1608,7 @@ namespace Valheim_Climbing_Mod
                         limb.From = limb.Grip = limb.Shown;
                         limb.GripNormal = limb.Normal.sqrMagnitude > 0.5f ? limb.Normal : limb.ToNormal;
                         limb.MoveT = 0f;
-                        limb.MoveDuration = MantleBendFade;
+                        limb.MoveDuration = 0.25f;
                     }
                     else
                     {
@@ -1656,7 +1656,7 @@ namespace Valheim_Climbing_Mod
 
             if (dt > 0f)
                 _lean = Mathf.SmoothDamp(_lean, wanted, ref _leanVelocity,
-                    LeanSmooth, MaxHold, dt);
+                    LeanSmooth, 1.5f, dt);
             if (_visual != null)
                 _visual.localPosition = _visualRest +
                                         body.InverseTransformDirection(-wallNormal) * (_lean * _weight);
@@ -1753,7 +1753,7 @@ namespace Valheim_Climbing_Mod
                     if (!SwingsSoon(i ^ 1, 0.12f))
                     {
                         var home = limb.Held ? StanceSpot(i) : FirstGrip[i];
-                        BeginSwing(i, body, up, right, wallNormal, speed, home, MantleBendFade);
+                        BeginSwing(i, body, up, right, wallNormal, speed, home, 0.25f);
                         if (limb.Planted && !limb.Moving)
                         {
                             limb.Planted = false;
@@ -1773,7 +1773,7 @@ namespace Valheim_Climbing_Mod
                     {
                         var home = limb.Held ? StanceSpot(i) : FirstGrip[i];
                         var squeeze = Mathf.Clamp(gap - 0.08f, 0.30f, 0.75f);
-                        local = new Vector3(home.x, home.y, limb.IsArm ? squeeze : Mathf.Min(squeeze, FootWidest));
+                        local = new Vector3(home.x, home.y, limb.IsArm ? squeeze : Mathf.Min(squeeze, 0.45f));
                     }
                     else
                     {
@@ -1853,7 +1853,7 @@ namespace Valheim_Climbing_Mod
                 if (amount <= 0f) continue;
 
                 // The hand or foot is held off the surface by its thickness.
-                var surface = _target[i] + n * (limb.IsArm ? FootPastMiddle : 0.06f);
+                var surface = _target[i] + n * (limb.IsArm ? 0.04f : 0.06f);
 
                 // The elbow points down, out to its side and away from the wall.
                 var pole = limb.IsArm
@@ -2158,7 +2158,7 @@ namespace Valheim_Climbing_Mod
             var distance = toTarget.magnitude;
 
             // soften the last part of the reach so the limb never snaps straight
-            var soft = length * 0.05f;
+            var soft = length * SoftReach;
             if (distance > length - soft)
                 distance = length - soft + soft * (1f - Mathf.Exp(-(distance - length + soft) / soft));
             var reach = Mathf.Clamp(distance, Mathf.Abs(upper - lower) + 0.01f, length - 0.001f);
