@@ -495,7 +495,7 @@ namespace Valheim_Climbing_Mod
         private const float DirectionSettle = 0.06f;
 
         private float _phase;
-        private UnityEngine.Vector2 _moveDir = Vector2.up;
+        private Vector2 _moveDir = Vector2.up;
 
         private readonly bool[] _stepDone = new bool[6];
         private readonly int[] _limbStep = { -1, -1, -1, -1 };
@@ -586,10 +586,8 @@ namespace Valheim_Climbing_Mod
 
             // The lift off the surface and the swing time both scale with how far the limb travels.
             var dist = Mathf.Clamp01(Vector3.Distance(limb.From, limb.To) / FullSwing);
-            var fullLift = (limb.IsArm ? 0.18f : 0.14f) * Mathf.Lerp(0.15f, 1f, dist);
-            limb.Lift = fullLift;
-            var fromDist = Mathf.Clamp01(Vector3.Distance(limb.From, limb.To) / FullSwing);
-            limb.SwingTime = Mathf.Lerp(ShortSwingTime, FullSwing, fromDist);
+            limb.Lift = (limb.IsArm ? 0.18f : 0.14f) * Mathf.Lerp(0.15f, 1f, dist);
+            limb.SwingTime = Mathf.Lerp(ShortSwingTime, FullSwing, dist);
         }
 
         /// <summary>Find a surface for a limb's next grip: a foothold on the top while crawling, a
@@ -703,8 +701,8 @@ namespace Valheim_Climbing_Mod
 
             // Key the climb to where the hips were last frame.
             var before = _lastHips != Vector3.zero ? _lastHips : _hips.position;
-            var before2 = Vector3.Dot(before - _edge, heading);
-            _hipKey[0] = new Vector2(before2, before.y - TopPoint(before2).y);
+            var along = Vector3.Dot(before - _edge, heading);
+            _hipKey[0] = new Vector2(along, before.y - TopPoint(along).y);
 
             _shift = _shiftVelocity = Vector2.zero;
             _lean = _leanVelocity = 0f;
@@ -731,12 +729,12 @@ namespace Valheim_Climbing_Mod
         private void AdvanceMantle(Transform body, float dt)
         {
             var data = ClimbingState.GetOrCreate(_player);
-            var cased = _mantleP;
+            var progress = _mantleP;
             if (data.isClimbing && !data.steppingOn)
             {
                 var across = Mathf.Clamp01((body.position.y - _mantleStartY) /
                                            Mathf.Max(_mantleTopY + 0.03f - _mantleStartY, 0.05f));
-                cased = Mathf.Max(cased, 0.65f * across);
+                progress = Mathf.Max(progress, 0.65f * across);
             }
             else if (data.isClimbing)
             {
@@ -747,13 +745,13 @@ namespace Valheim_Climbing_Mod
                 }
 
                 var stepped = Vector3.Dot(body.position - _stepStart, _inward);
-                cased = Mathf.Max(cased, 0.65f + 0.21f * Mathf.Clamp01(stepped / 0.55f));
+                progress = Mathf.Max(progress, 0.65f + 0.21f * Mathf.Clamp01(stepped / 0.55f));
             }
             else
             {
-                cased = Mathf.Max(cased, MantleStandFrom) + dt * (1f - MantleStandFrom) / MantleStandTime;
+                progress = Mathf.Max(progress, MantleStandFrom) + dt * (1f - MantleStandFrom) / MantleStandTime;
             }
-            _mantleP = Mathf.Min(cased, 1f);
+            _mantleP = Mathf.Min(progress, 1f);
         }
 
         /// <summary>The keyed value at a point of the climb, eased between the keys either side.</summary>
@@ -787,9 +785,9 @@ namespace Valheim_Climbing_Mod
                 { point = hit.point; normal = hit.normal; return true; }
             }
             else if (Physics.Raycast(_edge + _mantleUp * step.Height + across - _inward * 0.5f,
-                         _inward, out var hit2, 1.2f, SurfaceMask, QueryTriggerInteraction.Ignore) &&
-                     hit2.collider.attachedRigidbody != _body)
-            { point = hit2.point; normal = hit2.normal; return true; }
+                         _inward, out var hit, 1.2f, SurfaceMask, QueryTriggerInteraction.Ignore) &&
+                     hit.collider.attachedRigidbody != _body)
+            { point = hit.point; normal = hit.normal; return true; }
 
             point = Vector3.zero; normal = Vector3.zero;
             return false;
@@ -802,8 +800,8 @@ namespace Valheim_Climbing_Mod
             AdvanceMantle(body, dt);
 
             var p = _mantleP;
-            var out_ = _mantleUp;
-            var along = Vector3.Cross(out_, _inward);
+            var up = _mantleUp;
+            var along = Vector3.Cross(up, _inward);
 
             for (var i = 0; i < MantleSteps.Length; i++)
             {
@@ -844,11 +842,11 @@ namespace Valheim_Climbing_Mod
             ApplyBend(along, _bend * _weight);
 
             var height = Key(HipKeyAt, _hipKey, p);
-            var point_ = TopPoint(height.x) + out_ * height.y;
+            var hipsTarget = TopPoint(height.x) + up * height.y;
             if (_visual != null)
             {
                 _visual.localPosition = _visualRest;
-                _visual.position += (point_ - _hips.position) * (1f - off);
+                _visual.position += (hipsTarget - _hips.position) * (1f - off);
             }
 
             for (var i = 0; i < _limbs.Length; i++)
@@ -862,7 +860,7 @@ namespace Valheim_Climbing_Mod
                     var t = Mathf.SmoothStep(0f, 1f, (p - step.From) / (step.To - step.From));
                     // An arc over the rise between the grips.
                     var lift = Mathf.Max(limb.To.y - limb.From.y, 0f) + (limb.IsArm ? 0.15f : 0.25f);
-                    var crest = limb.From + out_ * lift;
+                    var crest = limb.From + up * lift;
                     grip = (1f - t) * (1f - t) * limb.From + 2f * t * (1f - t) * crest + t * t * limb.To;
                     n = Vector3.Slerp(limb.GripNormal, limb.ToNormal, t);
                     if (t >= 1f)
@@ -879,7 +877,7 @@ namespace Valheim_Climbing_Mod
 
                     // As the body stands up, a foot moves onto whatever is below its hip.
                     if (!limb.IsArm && off > 0f &&
-                        Physics.Raycast(limb.Root.position + along * (limb.Side * 0.04f) + out_ * 0.3f, -out_,
+                        Physics.Raycast(limb.Root.position + along * (limb.Side * 0.04f) + up * 0.3f, -up,
                             out var hitRest, 2.5f, SurfaceMask, QueryTriggerInteraction.Ignore) &&
                         hitRest.collider.attachedRigidbody != _body)
                     {
@@ -895,7 +893,7 @@ namespace Valheim_Climbing_Mod
                 else
                 {
                     var local = body.InverseTransformPoint(limb.Root.position -
-                                out_ * 0.5f + along * (limb.Side * 0.08f));
+                                up * 0.5f + along * (limb.Side * 0.08f));
                     limb.FreeLocal = Vector3.Lerp(limb.FreeLocal, local, Mathf.Clamp01(dt * 6f));
                     grip = body.TransformPoint(limb.FreeLocal);
                     n = FreeNormal(limb, -_inward, dt);
@@ -903,24 +901,24 @@ namespace Valheim_Climbing_Mod
 
                 _target[i] = grip;
                 _targetNormal[i] = n;
-                var onto = Vector3.Dot(n, out_) > 0.5f;
+                var onto = Vector3.Dot(n, up) > 0.5f;
                 Vector3 pole;
                 if (limb.IsArm)
                 {
-                    pole = -out_ * 0.5f + along * (limb.Side * 0.7f) - _inward * 0.2f;
+                    pole = -up * 0.5f + along * (limb.Side * 0.7f) - _inward * 0.2f;
                 }
                 else if (onto)
                 {
                     // A foot on the top: the knee points up and forward until the hips are well
                     // above the foot, then forward.
-                    var over = Vector3.Dot(_hips.position - _target[i], out_);
-                    var lifted = _inward * 0.6f + out_ * 0.6f;
+                    var over = Vector3.Dot(_hips.position - _target[i], up);
+                    var lifted = _inward * 0.6f + up * 0.6f;
                     pole = Vector3.Slerp(lifted, _inward, Mathf.Clamp01((over - 0.4f) / 0.4f)) +
                            along * (limb.Side * 0.2f);
                 }
                 else
                 {
-                    pole = _inward * 0.7f + along * (limb.Side * 0.4f) - out_ * 0.1f;
+                    pole = _inward * 0.7f + along * (limb.Side * 0.4f) - up * 0.1f;
                 }
 
                 var amount = _weight * limb.Weight;
@@ -1144,18 +1142,18 @@ namespace Valheim_Climbing_Mod
         private void CaptureSkeleton(bool fresh)
         {
             // keep the rest positions of bones already known
-            Dictionary<Transform, Vector3> otherLengths = null;
+            Dictionary<Transform, Vector3> knownRest = null;
             if (!fresh && _posed != null)
                 for (var i = 0; i < _posed.Length; i++)
-                    if (_posed[i] != null) (otherLengths ?? (otherLengths = new Dictionary<Transform, Vector3>()))[_posed[i]] = _restPositions[i];
+                    if (_posed[i] != null) (knownRest ?? (knownRest = new Dictionary<Transform, Vector3>()))[_posed[i]] = _restPositions[i];
 
             _posed = _hips.GetComponentsInChildren<Transform>(true);
             _animated = new Quaternion[_posed.Length];
             _animatedPositions = new Vector3[_posed.Length];
             _restPositions = new Vector3[_posed.Length];
             for (var i = 0; i < _posed.Length; i++)
-                _restPositions[i] = otherLengths != null && otherLengths.TryGetValue(_posed[i], out var l)
-                    ? l : _posed[i].localPosition;
+                _restPositions[i] = knownRest != null && knownRest.TryGetValue(_posed[i], out var rest)
+                    ? rest : _posed[i].localPosition;
             _output = null;
         }
 
@@ -1252,9 +1250,9 @@ namespace Valheim_Climbing_Mod
             text.Append(DescribeBalance(body));
             text.Append(DescribeAnatomy(body));
             text.Append(" rejected=");
-            for (var rule = 0; rule < 4; rule++)
-                text.Append(_rejected[rule, 0] + "/" + _rejected[rule, 1] + "/" + _rejected[rule, 2] +
-                            "/" + _rejected[rule, 3] + "/" + _rejected[rule, 4] + " ");
+            for (var i = 0; i < 4; i++)
+                text.Append(_rejected[i, 0] + "/" + _rejected[i, 1] + "/" + _rejected[i, 2] +
+                            "/" + _rejected[i, 3] + "/" + _rejected[i, 4] + " ");
 
             Log.LogInfo(text.ToString());
         }
@@ -1552,13 +1550,13 @@ namespace Valheim_Climbing_Mod
             {
                 _mantleUntil = 0f;
                 _active = false;
-                for (var mi = 2; mi < 4; mi++)
-                    if (_limbs[mi].StandInit)
+                for (var i = 2; i < 4; i++)
+                    if (_limbs[i].StandInit)
                     {
-                        _limbs[mi].Grip = _standSpot[mi];
-                        _limbs[mi].GripNormal = _player.transform.up;
-                        _limbs[mi].Moving = false;
-                        _limbs[mi].Planted = true;
+                        _limbs[i].Grip = _standSpot[i];
+                        _limbs[i].GripNormal = _player.transform.up;
+                        _limbs[i].Moving = false;
+                        _limbs[i].Planted = true;
                     }
             }
 
@@ -1598,7 +1596,7 @@ namespace Valheim_Climbing_Mod
                 // Back on a wall before the climb over finished: hand back to climbing, every limb
                 // holding where it is shown.
                 _mantling = false;
-                var capture = Crawl();
+                var crawling = Crawl();
                 foreach (var limb in _limbs)
                 {
                     limb.Held = true;
@@ -1613,7 +1611,7 @@ namespace Valheim_Climbing_Mod
                     else
                     {
                         limb.Grip = limb.Shown;
-                        limb.GripNormal = limb.IsArm || capture > 0.3f ? up : wallNormal;
+                        limb.GripNormal = limb.IsArm || crawling > 0.3f ? up : wallNormal;
                     }
                 }
 
@@ -1726,8 +1724,7 @@ namespace Valheim_Climbing_Mod
                 else if (shouldSwing)
                 {
                     _deferred[i] = false;
-                    var h = ReachPoint(i, _moveDir);
-                    BeginSwing(i, body, up, right, wallNormal, speed, h, WindowLength(i));
+                    BeginSwing(i, body, up, right, wallNormal, speed, ReachPoint(i, _moveDir), WindowLength(i));
                 }
                 else if (_exitGrace > 0f && limb.IsArm && limb.Planted && !limb.Moving &&
                          Vector3.Dot(limb.GripNormal, up) > 0.5f && Reach(limb, limb.Grip) <= 2.1f)
@@ -1875,16 +1872,16 @@ namespace Valheim_Climbing_Mod
             if (TraceFrames > 0 && Log != null)
             {
                 TraceFrames--;
-                var l = _limbs[3];
-                var root = l.Root.position;
-                var targ = _target[3];
-                var pre = _hips.position;
-                var vpre = _visual != null ? _visual.position : Vector3.zero;
+                var limb = _limbs[3];
+                var root = limb.Root.position;
+                var target = _target[3];
+                var hips = _hips.position;
+                var visual = _visual != null ? _visual.position : Vector3.zero;
                 Log.LogInfo($"[rigtrace] f={Time.frameCount} dt={dt:F4} anim={(_animatorWrote ? 1 : 0)} clamp={_clampedMuscles}/{_clampMax:F3} " +
-                    $"body=({body.position.x:F4},{body.position.y:F4},{body.position.z:F4}) vis=({vpre.x:F4},{vpre.y:F4},{vpre.z:F4}) hips=({pre.x:F4},{pre.y:F4},{pre.z:F4}) hipsRot=({_hips.rotation.eulerAngles.x:F2},{_hips.rotation.eulerAngles.y:F2},{_hips.rotation.eulerAngles.z:F2}) thigh=({root.x:F4},{root.y:F4},{root.z:F4}) target=({targ.x:F4},{targ.y:F4},{targ.z:F4}) " +
-                    $"kneePre=({_preClampKnee.x:F4},{_preClampKnee.y:F4},{_preClampKnee.z:F4}) footPre=({_preClampFoot.x:F4},{_preClampFoot.y:F4},{_preClampFoot.z:F4}) footPost=({l.End.position.x:F4},{l.End.position.y:F4},{l.End.position.z:F4}) " +
-                    $"upper={Vector3.Distance(l.Root.position, l.Mid.position):F4} lower={Vector3.Distance(l.Mid.position, l.End.position):F4} " +
-                    $"thighLocal=({l.Root.localPosition.x:F4},{l.Root.localPosition.y:F4},{l.Root.localPosition.z:F4}) kneeLocal=({l.Mid.localPosition.x:F4},{l.Mid.localPosition.y:F4},{l.Mid.localPosition.z:F4}) footLocal=({l.End.localPosition.x:F4},{l.End.localPosition.y:F4},{l.End.localPosition.z:F4}) over={_clampNames}");
+                    $"body=({body.position.x:F4},{body.position.y:F4},{body.position.z:F4}) vis=({visual.x:F4},{visual.y:F4},{visual.z:F4}) hips=({hips.x:F4},{hips.y:F4},{hips.z:F4}) hipsRot=({_hips.rotation.eulerAngles.x:F2},{_hips.rotation.eulerAngles.y:F2},{_hips.rotation.eulerAngles.z:F2}) thigh=({root.x:F4},{root.y:F4},{root.z:F4}) target=({target.x:F4},{target.y:F4},{target.z:F4}) " +
+                    $"kneePre=({_preClampKnee.x:F4},{_preClampKnee.y:F4},{_preClampKnee.z:F4}) footPre=({_preClampFoot.x:F4},{_preClampFoot.y:F4},{_preClampFoot.z:F4}) footPost=({limb.End.position.x:F4},{limb.End.position.y:F4},{limb.End.position.z:F4}) " +
+                    $"upper={Vector3.Distance(limb.Root.position, limb.Mid.position):F4} lower={Vector3.Distance(limb.Mid.position, limb.End.position):F4} " +
+                    $"thighLocal=({limb.Root.localPosition.x:F4},{limb.Root.localPosition.y:F4},{limb.Root.localPosition.z:F4}) kneeLocal=({limb.Mid.localPosition.x:F4},{limb.Mid.localPosition.y:F4},{limb.Mid.localPosition.z:F4}) footLocal=({limb.End.localPosition.x:F4},{limb.End.localPosition.y:F4},{limb.End.localPosition.z:F4}) over={_clampNames}");
             }
 
             _lastHips = _hips.position;
