@@ -11,7 +11,7 @@ public static class Mathf
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
 
-    public static float Abs(float f) => (float)Math.Abs(f);
+    public static float Abs(float f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -58,7 +58,7 @@ public static class Mathf
 
     public static float MoveTowards(float current, float target, float maxDelta)
     {
-        if ((float)Math.Abs(target - current) <= maxDelta)
+        if (Math.Abs(target - current) <= maxDelta)
             return target;
         return current + Sign(target - current) * maxDelta;
     }
@@ -67,10 +67,10 @@ public static class Mathf
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)(float)Math.Ceiling(f);
-    public static int FloorToInt(float f) => (int)(float)Math.Floor(f);
+    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+    public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-    public static int RoundToInt(float f) => (int)(float)Math.Round(f); // banker's rounding, like Unity
+    public static int RoundToInt(float f) => (int)Math.Round(f); // banker's rounding, like Unity
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
     public static bool Approximately(float a, float b) =>

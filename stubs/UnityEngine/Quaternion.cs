@@ -150,7 +150,7 @@ public struct Quaternion : IEquatable<Quaternion>
         float dot = Dot(a, b);
         if (dot > 0.999999f)
             return 0f;
-        return (float)Math.Acos(Math.Min((float)Math.Abs(dot), 1f)) * 2f * Mathf.Rad2Deg;
+        return (float)Math.Acos(Math.Min(Math.Abs(dot), 1f)) * 2f * Mathf.Rad2Deg;
     }
 
     public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)

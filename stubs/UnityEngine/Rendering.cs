@@ -130,11 +130,11 @@ namespace UnityEngine
                 raw.WriteByte(0);
                 raw.Write(_pixels, y * width * 3, width * 3);
             }
-            MemoryStream z = new MemoryStream();
-            z.WriteByte(0x78);
-            z.WriteByte(0x9C);
-            using (DeflateStream deflate = new DeflateStream(z, CompressionLevel.Fastest, true)) raw.WriteTo(deflate);
-            WriteBigEndian(z, Adler32(raw.ToArray()));
+            MemoryStream zlib = new MemoryStream();
+            zlib.WriteByte(0x78);
+            zlib.WriteByte(0x9C);
+            using (DeflateStream deflate = new DeflateStream(zlib, CompressionLevel.Fastest, true)) raw.WriteTo(deflate);
+            WriteBigEndian(zlib, Adler32(raw.ToArray()));
 
             MemoryStream png = new MemoryStream();
             png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
@@ -143,7 +143,7 @@ namespace UnityEngine
             WriteBigEndian(header, (uint)height);
             header.Write(new byte[] { 8, 2, 0, 0, 0 }, 0, 5);
             Chunk(png, "IHDR", header.ToArray());
-            Chunk(png, "IDAT", z.ToArray());
+            Chunk(png, "IDAT", zlib.ToArray());
             Chunk(png, "IEND", new byte[0]);
             return png.ToArray();
         }
@@ -151,11 +151,11 @@ namespace UnityEngine
         private static void Chunk(Stream png, string type, byte[] data)
         {
             WriteBigEndian(png, (uint)data.Length);
-            byte[] typed = new byte[4 + data.Length];
-            for (int i = 0; i < 4; i++) typed[i] = (byte)type[i];
-            Array.Copy(data, 0, typed, 4, data.Length);
-            png.Write(typed, 0, typed.Length);
-            WriteBigEndian(png, Crc32(typed));
+            byte[] typeAndData = new byte[4 + data.Length];
+            for (int i = 0; i < 4; i++) typeAndData[i] = (byte)type[i];
+            Array.Copy(data, 0, typeAndData, 4, data.Length);
+            png.Write(typeAndData, 0, typeAndData.Length);
+            WriteBigEndian(png, Crc32(typeAndData));
         }
 
         private static void WriteBigEndian(Stream s, uint v)

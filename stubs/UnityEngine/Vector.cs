@@ -134,7 +134,7 @@ public struct Vector3 : IEquatable<Vector3>
                 perp = Cross(da, right);
                 if (perp.sqrMagnitude < 1e-6f) perp = Cross(da, up);
                 perp = perp.normalized;
-                angle = (float)Math.PI;
+                angle = Mathf.PI;
             }
             else
             {

@@ -50,7 +50,7 @@ public class Game : MonoBehaviour
 
         GameObject visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
-        Transform hips = Bones(visual.transform);
+        Transform hips = BuildSkeleton(visual.transform);
         new GameObject("body").AddComponent<SkinnedMeshRenderer>().transform.SetParent(visual.transform, false);
         Animator animator = visual.AddComponent<Animator>();
         List<HumanBone> human = new List<HumanBone>();
@@ -109,7 +109,7 @@ public class Game : MonoBehaviour
         ["RightUpLeg"] = "RightUpperLeg", ["RightLeg"] = "RightLowerLeg", ["RightFoot"] = "RightFoot", ["RightToeBase"] = "RightToes",
     };
 
-    private static Transform Bones(Transform visual)
+    private static Transform BuildSkeleton(Transform visual)
     {
         Dictionary<string, Transform> made = new Dictionary<string, Transform> { [""] = visual };
         foreach ((string name, string parent, float x, float y, float z) in Skeleton)
