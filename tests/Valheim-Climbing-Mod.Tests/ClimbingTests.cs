@@ -46,9 +46,7 @@ public class ClimbingTests
         World world = new World();
         World.Wall(2.5f);
         bool edge = false, mantled = false, crawlOne = true;
-        Input.SetKey(ClimbingModPlugin.ClimbKey.Value, true);
-        Input.SetAxis("Vertical", 1f);
-        world.Run(6f, () =>
+        world.Climb(6f, eachFrame: () =>
         {
             edge |= ClimbingState.GetOrCreate(world.Player).atEdge;
             if (!ClimbRig.IsMantling(world.Player)) return;

@@ -72,9 +72,7 @@ public class RigTests
         World over = new World();
         World.Wall(2.5f);
         float most = 0f;
-        Input.SetKey(ClimbingModPlugin.ClimbKey.Value, true);
-        Input.SetAxis("Vertical", 1f);
-        over.Run(4f, () => most = ClimbRig.IsMantling(over.Player) ? Mathf.Max(most, MostPastRange(over, out _)) : most);
+        over.Climb(4f, eachFrame: () => most = ClimbRig.IsMantling(over.Player) ? Mathf.Max(most, MostPastRange(over, out _)) : most);
         Assert.InRange(most, 0.5f, 1.001f);
     }
 

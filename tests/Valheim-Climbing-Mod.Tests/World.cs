@@ -56,11 +56,11 @@ internal sealed class World
     }
 
     /// <summary>Holds the climb key and pushes up for a while.</summary>
-    public void Climb(float seconds, float vertical = 1f)
+    public void Climb(float seconds, float vertical = 1f, Action? eachFrame = null)
     {
         Input.SetKey(ClimbingModPlugin.ClimbKey.Value, true);
         Input.SetAxis("Vertical", vertical);
-        Run(seconds);
+        Run(seconds, eachFrame);
     }
 
     /// <summary>Types a line into the game's console.</summary>
