@@ -1415,11 +1415,25 @@ namespace Valheim_Climbing_Mod
             Rigs.Remove(this);
             if (_visual != null) _visual.localPosition = _visualRest;
             foreach (var limb in _limbs)
-                if (limb?.Marker != null) Destroy(limb.Marker.gameObject);
+                if (limb?.Marker != null)
+                {
+                    Destroy(limb.Marker.GetComponent<Renderer>().sharedMaterial);
+                    Destroy(limb.Marker.gameObject);
+                }
             if (_bones != null)
                 foreach (var line in _bones)
-                    if (line != null) Destroy(line.gameObject);
-            if (_cogMarker != null) Destroy(_cogMarker.gameObject);
+                    if (line != null)
+                    {
+                        Destroy(line.sharedMaterial);
+                        Destroy(line.gameObject);
+                    }
+            if (_cogMarker != null)
+            {
+                Destroy(_cogMarker.GetComponent<Renderer>().sharedMaterial);
+                Destroy(_cogMarker.gameObject);
+            }
+            _limitHandler?.Dispose();
+            _poseHandler?.Dispose();
         }
 
         private void Setup(Player player, Animator animator)

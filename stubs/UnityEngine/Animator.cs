@@ -399,7 +399,7 @@ public static class HumanTrait
     }
 }
 
-public class HumanPoseHandler
+public class HumanPoseHandler : IDisposable
 {
     private readonly Avatar _avatar;
     private readonly Transform? _hips;
@@ -442,6 +442,11 @@ public class HumanPoseHandler
 
     private static double Size(int b, double[] angles) => Enumerable.Range(0, 3).Sum(axis =>
         Math.Abs(angles[axis]) / (angles[axis] >= 0 ? HumanTrait.Muscles[b * 3 + axis].Max : -HumanTrait.Muscles[b * 3 + axis].Min));
+
+    // The engine frees the handler's native memory here; the stand-in holds none.
+    public void Dispose()
+    {
+    }
 
     /// <summary>Turns each mapped bone to the muscles' angles, each held within its range, from its rest rotation; the hips are not moved.</summary>
     public void SetHumanPose(ref HumanPose humanPose)

@@ -164,9 +164,12 @@ public class RigTests
         World world = new World("[Debug]\nShowLimbTargets = true\n");
         World.Wall(8f);
         world.Climb(0.5f);
+        Material[] materials = Object.FindObjectsOfType<Renderer>().Where(r => r.name.StartsWith("ClimbRig")).Select(r => r.sharedMaterial!).ToArray();
         Object.Destroy(world.Plugin);
         world.Run(0.1f);
         Assert.Null(world.Player.GetComponent<ClimbRig>());
+        Assert.Equal(10, materials.Length);
+        Assert.All(materials, m => Assert.True(m == null));
         Assert.Empty(Object.FindObjectsOfType<LineRenderer>());
         Assert.DoesNotContain(Object.FindObjectsOfType<MeshRenderer>(), m => m.name.StartsWith("ClimbRigMarker_"));
     }
